@@ -11,6 +11,7 @@ using System.Diagnostics;
 using ProcessMemoryReaderLib;
 using System;
 using System.Collections.Generic;
+using System.Text;
 
 namespace DotaPlayerSpy
 {
@@ -211,6 +212,33 @@ namespace DotaPlayerSpy
         }
 
         /// <summary>
+        /// Reads the player whose record starts at ptr, 4 bytes before its SteamID: Data is the int
+        /// there, and the name runs from NickOffset past the ID up to POST_NICK_CHAR. Returns null,
+        /// with ptr unchanged, where no such record stands. Otherwise ptr moves to the next
+        /// player's record, or just past the name where no ID follows.
+        /// </summary>
+        unsafe private static Player parsePlayer(ref byte* ptr)
+        {
+            byte* steamID = ptr + 4;
+            if (!IsValidSteamID(*(ulong*)steamID) || steamID[PostSteamIDOffset] != POST_STEAMID_CHAR)
+                return null;
+            byte* nameEnd = steamID + NickOffset;
+            if (!reachByteFast(ref nameEnd, POST_NICK_CHAR, 255))
+                return null;
+
+            Player player = new Player()
+            {
+                Data = *(int*)ptr,
+                SteamID = *(ulong*)steamID,
+                Name = Encoding.UTF8.GetString(steamID + NickOffset, (int)(nameEnd - 1 - (steamID + NickOffset))),
+            };
+            ptr = nameEnd;
+            if (reachSteamIDFast(ref ptr, 16))
+                ptr -= 5;
+            return player;
+        }
+
+        /// <summary>
         /// Accepts a value only when its upper 32 bits equal 0x01100001; the low 32 bits may be
         /// anything. So 0x0110000100001234 passes, and 0x0110000200001234 fails.
         /// </summary>
@@ -271,11 +299,19 @@ namespace DotaPlayerSpy
             }
         }
 
+        /// <summary>
+        /// Reads the name NickOffset past the record address up to POST_NICK_CHAR, stopping at a
+        /// zero byte as reachByteFast does.
+        /// </summary>
         public string Nickname
         {
             get
             {
-                return null;
+                List<byte> nick = new List<byte>();
+                byte b;
+                for (int i = memoryBlockLocation + NickOffset; (b = pEditor.ReadByte(i)) != POST_NICK_CHAR && b != 0; i++)
+                    nick.Add(b);
+                return Encoding.UTF8.GetString(nick.ToArray());
             }
         }
 

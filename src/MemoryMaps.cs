@@ -330,6 +330,8 @@ namespace DotaPlayerSpy
         {
             MemoryMap result = new MemoryMap(300);
             MemoryMap pages  = new MemoryMap(300);
+            if (fullMap)
+                addHeapBlocks(process, result);
             addVirtualPages(process, pages, fullMap);
             List<int> duplicates = new List<int>();
             foreach (MemoryBlock block in result.Values)

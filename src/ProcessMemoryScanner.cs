@@ -52,6 +52,38 @@ namespace DotaPlayerSpy
             return ptrs;
         }
 
+        /// <summary>
+        /// Grows pointer chains to memoryLocation one depth at a time, every block of memMap scanned
+        /// per depth, until depth is reached or a depth finds no pointers. The memory copy is loaded
+        /// first where none is held.
+        /// </summary>
+        public ChainLinkHead FindPointerChains(int memoryLocation, int depth)
+        {
+            if (!hasProcessMemCopy)
+                LoadProcessMemory();
+            OpenProcess();
+            ChainLink head = new ChainLink(memoryLocation, false, new List<int>());
+            Dictionary<int, List<ChainLink>> dcDepth = new Dictionary<int, List<ChainLink>>();
+            dcDepth.Add(memoryLocation, new List<ChainLink>() { head });
+            Dictionary<int, Dictionary<int, ChainLink>> dcPtrCache = new Dictionary<int, Dictionary<int, ChainLink>>();
+            pointersCollected = 0;
+            for (this.depth = 0; this.depth < depth && dcDepth.Count > 0; this.depth++)
+            {
+                Dictionary<int, List<ChainLink>> dcNextDepth = new Dictionary<int, List<ChainLink>>();
+                blocksToProcess = memMap.Count;
+                foreach (MemoryBlock mb in memMap.Values)
+                {
+                    scan_block_for_location_ex(mb, dcDepth, dcNextDepth, dcPtrCache);
+                    blocksToProcess--;
+                    OnPointersCollectedChanged(dcNextDepth.Count, this.depth);
+                }
+                pointersCollected += dcNextDepth.Count;
+                dcDepth = dcNextDepth;
+            }
+            CloseHandle();
+            return new ChainLinkHead(head, depth);
+        }
+
         protected List<KeyValuePair<int, MemoryBlock>> find_pointers(int location)
         {
             List<KeyValuePair<int, MemoryBlock>> ptrList = new List<KeyValuePair<int, MemoryBlock>>();
