@@ -33,8 +33,8 @@
 #define LIST_BLOCK      0x30000000u
 #define LIST_BLOCK_SIZE 0x100000u
 #define LIST            (LIST_BLOCK + 0x5800u)
-#define GLOBAL_LIST     0x40000000u
-#define GLOBAL_GLOBALS  0x40100000u
+#define GLOBAL_LIST     0x41000000u
+#define GLOBAL_GLOBALS  0x41100000u
 #define SMALL_SIZE      0x1000u
 
 #define MATCHES_PER_PAGE 6

@@ -3,7 +3,8 @@
  * dllmap in Security.exe.config. It exports what ProcessMemoryEditorApi declares, with the 32-bit
  * layouts of those declarations, and does the work through /proc/<pid>/mem and /proc/<pid>/maps.
  * Memory is shown as a 32-bit Windows process would show it: pages of 4096 bytes, addresses from
- * 0x10000 to 0x7FFEFFFF, each mapping a committed region, the gaps between them free. A process's
+ * 0x10000 to 0x7FFEFFFF, each mapping a committed region (a file's mappings that follow one
+ * another sharing one allocation base), the gaps between them free. A process's
  * [heap] mapping, where it lies in that range, is its one heap, holding one fixed block.
  * A handle that OpenProcess or CreateToolhelp32Snapshot did not hand out (such as the one Mono
  * gives as Process.Handle) means the process whose id KERNEL32_PROCESS_ID names.
@@ -187,8 +188,8 @@ void GetSystemInfo(SYSTEM_INFO *si)
 
 int32_t VirtualQueryEx(intptr_t hProcess, int32_t lpAddress, MEMORY_BASIC_INFORMATION *mbi, int32_t dwLength)
 {
-    unsigned long long address = (uint32_t)lpAddress & ~0xFFFu, start, end, next = END_ADDRESS;
-    char perms[5], path[4096];
+    unsigned long long address = (uint32_t)lpAddress & ~0xFFFu, start, end, next = END_ADDRESS, base = 0, lastEnd = 0;
+    char perms[5], path[4096], lastPath[4096] = "";
     FILE *maps;
     if (address >= END_ADDRESS || !(maps = open_maps(pid_of(hProcess))))
         return 0;
@@ -196,6 +197,11 @@ int32_t VirtualQueryEx(intptr_t hProcess, int32_t lpAddress, MEMORY_BASIC_INFORM
     mbi->BaseAddress = (int32_t)address;
     while (next_mapping(maps, &start, &end, perms, path))
     {
+        /* A file's mappings that follow one another are one allocation, as an image's sections are. */
+        if (path[0] != '/' || start != lastEnd || strcmp(path, lastPath) != 0)
+            base = start;
+        lastEnd = end;
+        strcpy(lastPath, path);
         if (end <= address)
             continue;
         if (start > address)
@@ -204,7 +210,7 @@ int32_t VirtualQueryEx(intptr_t hProcess, int32_t lpAddress, MEMORY_BASIC_INFORM
             break;
         }
         int r = perms[0] == 'r', w = perms[1] == 'w', x = perms[2] == 'x';
-        mbi->AllocationBase = (int32_t)start;
+        mbi->AllocationBase = (int32_t)base;
         mbi->RegionSize = (int32_t)((end < END_ADDRESS ? end : END_ADDRESS) - address);
         mbi->State = MEM_COMMIT;
         mbi->Protect = mbi->AllocationProtect = x ? (w ? 0x40 : r ? 0x20 : 0x10) : (w ? 0x04 : r ? 0x02 : 0x01);
