@@ -5,7 +5,8 @@
  * Memory is shown as a 32-bit Windows process would show it: pages of 4096 bytes, addresses from
  * 0x10000 to 0x7FFEFFFF, each mapping a committed region (a file's mappings that follow one
  * another sharing one allocation base), the gaps between them free. A process's
- * [heap] mapping, where it lies in that range, is its one heap, holding one fixed block.
+ * [heap] mapping, where it lies in that range, is its one heap, holding one fixed block: all of it
+ * past the allocator's first chunk header.
  * A handle that OpenProcess or CreateToolhelp32Snapshot did not hand out (such as the one Mono
  * gives as Process.Handle) means the process whose id KERNEL32_PROCESS_ID names.
  */
@@ -254,10 +255,12 @@ int32_t Heap32First(HEAPENTRY32 *lphe, int32_t th32ProcessID, int32_t th32HeapID
     unsigned long long start, end;
     if (!find_heap(th32ProcessID, &start, &end) || (int32_t)start != th32HeapID)
         return 0;
+    /* The block's bytes start past the allocator's 16-byte chunk header at the heap's start. */
     memset(lphe, 0, sizeof *lphe);
     lphe->dwSize = sizeof *lphe;
-    lphe->hHandle = lphe->dwAddress = th32HeapID;
-    lphe->dwBlockSize = (int32_t)(end - start);
+    lphe->hHandle = th32HeapID;
+    lphe->dwAddress = th32HeapID + 16;
+    lphe->dwBlockSize = (int32_t)(end - start - 16);
     lphe->dwFlags = LF32_FIXED;
     lphe->th32ProcessID = th32ProcessID;
     lphe->th32HeapID = th32HeapID;

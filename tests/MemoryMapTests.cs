@@ -26,7 +26,9 @@ namespace DotaPlayerSpy.Tests
 
             string heap = File.ReadAllLines("/proc/" + client.Process.Id + "/maps").First(l => l.EndsWith("[heap]"));
             int heapStart = Convert.ToInt32(heap.Split('-')[0], 16);
-            Assert.Equal(MemoryBlockState.Allocated, full[heapStart].State);
+            Assert.Equal(MemoryBlockState.Allocated, full[heapStart + 16].State);
+            Assert.False(full.ContainsKey(heapStart));
+            Assert.True(virtualPages.ContainsKey(heapStart));
             Assert.True(full.ContainsKey(0x400000));
             Assert.False(virtualPages.ContainsKey(0x400000));
 
