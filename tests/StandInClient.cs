@@ -5,7 +5,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using ProcessMemoryReaderLib;
 using Xunit;
 
