@@ -101,9 +101,10 @@ namespace DotaPlayerSpy
 
         /// <summary>
         /// The loop stops 8 bytes before the end of the buffer, so every 4-byte header read stays
-        /// inside it. The mask 0xFFFF00FF ignores the second-lowest byte of the little-endian
-        /// value, so each case matches 256 byte patterns. A parser may move ptr forward, and the
-        /// ptr++ below then resumes one byte past where it stopped.
+        /// inside it; the parsers get the buffer's end and read no further. The mask 0xFFFF00FF
+        /// ignores the second-lowest byte of the little-endian value, so each case matches 256
+        /// byte patterns. A parser may move ptr forward, and the ptr++ below then resumes one byte
+        /// past where it stopped.
         /// </summary>
         unsafe private static void FromMemoryBlock(MemoryBlock block, List<LiveGameManager> found)
         {
@@ -113,6 +114,7 @@ namespace DotaPlayerSpy
             {
                 byte* ptr = bytes;
                 byte* ptrLimit = ptr + (block.buffer.Length - 8);
+                byte* end = ptr + block.buffer.Length;
                 while (ptr <= ptrLimit)
                 {
                     uint foundSignature = *((uint*)ptr);
@@ -123,7 +125,7 @@ namespace DotaPlayerSpy
                         case 134348810:
                             // Passes the header's own address in the process as the record
                             // location.
-                            parseAllPick(ref ptr, block.Location + (int)(ptr - bytes), found);
+                            parseAllPick(ref ptr, block.Location + (int)(ptr - bytes), found, end);
                             break;
 
                         case 134283274:
@@ -135,7 +137,7 @@ namespace DotaPlayerSpy
                             // address and the ID search therefore start 4 bytes later than for
                             // AllPick.
                             ptr += 4;
-                            parseUnknownMode(ref ptr, masked, block.Location + (int)(ptr - bytes), found);
+                            parseUnknownMode(ref ptr, masked, block.Location + (int)(ptr - bytes), found, end);
                             break;
                     }
                     ptr++;
@@ -149,14 +151,14 @@ namespace DotaPlayerSpy
         /// back 5 puts it 4 bytes before the ID, where player parsing begins. A record that yields
         /// no players is dropped.
         /// </summary>
-        unsafe private static bool parseAllPick(ref byte* ptr, int memLocation, List<LiveGameManager> found)
+        unsafe private static bool parseAllPick(ref byte* ptr, int memLocation, List<LiveGameManager> found, byte* end)
         {
-            if (!reachSteamIDFast(ref ptr, 190))
+            if (!reachSteamIDFast(ref ptr, 190, end))
                 return false;
             ptr -= 5;
 
             List<Player> players = new List<Player>();
-            parsePlayers(ref ptr, players);
+            parsePlayers(ref ptr, players, end);
 
             if (players.Count > 0)
             {
@@ -176,14 +178,14 @@ namespace DotaPlayerSpy
         /// <summary>
         /// Same search and player read as parseAllPick, but the result is tagged GameMode.Unknown.
         /// </summary>
-        unsafe private static bool parseUnknownMode(ref byte* ptr, uint headerValue, int memLocation, List<LiveGameManager> found)
+        unsafe private static bool parseUnknownMode(ref byte* ptr, uint headerValue, int memLocation, List<LiveGameManager> found, byte* end)
         {
-            if (!reachSteamIDFast(ref ptr, 190))
+            if (!reachSteamIDFast(ref ptr, 190, end))
                 return false;
             ptr -= 5;
 
             List<Player> players = new List<Player>();
-            parsePlayers(ref ptr, players);
+            parsePlayers(ref ptr, players, end);
 
             if (players.Count > 0)
             {
@@ -204,26 +206,26 @@ namespace DotaPlayerSpy
         /// Calls parsePlayer repeatedly, each call moving ptr on, until it returns null. The list
         /// may stay empty.
         /// </summary>
-        unsafe private static void parsePlayers(ref byte* ptr, List<Player> result)
+        unsafe private static void parsePlayers(ref byte* ptr, List<Player> result, byte* end)
         {
             Player player;
-            while ((player = parsePlayer(ref ptr)) != null)
+            while ((player = parsePlayer(ref ptr, end)) != null)
                 result.Add(player);
         }
 
         /// <summary>
         /// Reads the player whose record starts at ptr, 4 bytes before its SteamID: Data is the int
         /// there, and the name runs from NickOffset past the ID up to POST_NICK_CHAR. Returns null,
-        /// with ptr unchanged, where no such record stands. Otherwise ptr moves to the next
-        /// player's record, or just past the name where no ID follows.
+        /// with ptr unchanged, where no such record stands before end. Otherwise ptr moves to the
+        /// next player's record, or just past the name where no ID follows.
         /// </summary>
-        unsafe private static Player parsePlayer(ref byte* ptr)
+        unsafe private static Player parsePlayer(ref byte* ptr, byte* end)
         {
             byte* steamID = ptr + 4;
-            if (!IsValidSteamID(*(ulong*)steamID) || steamID[PostSteamIDOffset] != POST_STEAMID_CHAR)
+            if (steamID + PostSteamIDOffset >= end || !IsValidSteamID(*(ulong*)steamID) || steamID[PostSteamIDOffset] != POST_STEAMID_CHAR)
                 return null;
             byte* nameEnd = steamID + NickOffset;
-            if (!reachByteFast(ref nameEnd, POST_NICK_CHAR, 255))
+            if (!reachByteFast(ref nameEnd, POST_NICK_CHAR, 255, end))
                 return null;
 
             Player player = new Player()
@@ -233,7 +235,7 @@ namespace DotaPlayerSpy
                 Name = Encoding.UTF8.GetString(steamID + NickOffset, (int)(nameEnd - 1 - (steamID + NickOffset))),
             };
             ptr = nameEnd;
-            if (reachSteamIDFast(ref ptr, 16))
+            if (reachSteamIDFast(ref ptr, 16, end))
                 ptr -= 5;
             return player;
         }
@@ -250,15 +252,15 @@ namespace DotaPlayerSpy
         }
 
         /// <summary>
-        /// Walks forward at most maxDistance + 1 bytes and stops early at a zero byte. If
-        /// byteToReach is found, ptr is left just after it. Otherwise ptr is restored and false is
-        /// returned.
+        /// Walks forward at most maxDistance + 1 bytes, never up to end, and stops early at a zero
+        /// byte. If byteToReach is found, ptr is left just after it. Otherwise ptr is restored and
+        /// false is returned.
         /// </summary>
-        private unsafe static bool reachByteFast(ref byte* ptr, byte byteToReach, int maxDistance)
+        private unsafe static bool reachByteFast(ref byte* ptr, byte byteToReach, int maxDistance, byte* end)
         {
             byte* ptrOriginal = ptr;
-            byte* ptrLimit = ptr + maxDistance;
-            while (*ptr != 0 && ptr <= ptrLimit)
+            byte* ptrLimit = ptr + maxDistance < end - 1 ? ptr + maxDistance : end - 1;
+            while (ptr <= ptrLimit && *ptr != 0)
             {
                 if (*(ptr++) == byteToReach)
                     return true;
@@ -269,13 +271,13 @@ namespace DotaPlayerSpy
 
         /// <summary>
         /// Tests every byte offset from ptr up to ptr + maxDistance as an unaligned 8-byte value,
-        /// so the last read ends 7 bytes past the limit. The post-increment leaves ptr one byte
-        /// past the ID's start on success. On failure ptr is put back.
+        /// so the last read ends 7 bytes past the limit, but never past end. The post-increment
+        /// leaves ptr one byte past the ID's start on success. On failure ptr is put back.
         /// </summary>
-        private unsafe static bool reachSteamIDFast(ref byte* ptr, int maxDistance)
+        private unsafe static bool reachSteamIDFast(ref byte* ptr, int maxDistance, byte* end)
         {
             byte* ptrOriginal   = ptr;
-            byte* ptrLimit      = ptr + maxDistance;
+            byte* ptrLimit      = ptr + maxDistance < end - 8 ? ptr + maxDistance : end - 8;
             while (ptr <= ptrLimit)
             {
                 if (IsValidSteamID(*(ulong*)(ptr++)))
