@@ -92,11 +92,7 @@ namespace DotaPlayerSpy
             }
             pEditor.CloseHandle();
 
-            List<LiveGameManager> finalResult = new List<LiveGameManager>();
-            foreach (LiveGameManager lgm in result)
-                finalResult.Add(lgm);
-
-            return finalResult;
+            return result;
         }
 
         /// <summary>
