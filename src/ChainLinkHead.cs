@@ -245,15 +245,12 @@ namespace DotaPlayerSpy
             using (StreamWriter sw = new StreamWriter(fs))
             {
                 List<int> matches = new List<int>();
-                Dictionary<int, ChainLink> partialResults = new Dictionary<int, ChainLink>();
 
                 foreach (ChainLink cl in Pointers.Values)
                 {
                     foreach (int offset in cl.offsets)
                     {
                         matches.Add(cl.Value + offset);
-                        if (!partialResults.ContainsKey(cl.Value + offset))
-                            partialResults.Add(cl.Value + offset, cl);
                     }
                 }
                 matches.Sort();
