@@ -398,8 +398,8 @@ namespace DotaPlayerSpy
         /// <summary>
         /// Starts at the system's minimum application address and hops from region to region. It
         /// keeps regions that are committed and whose State lacks bit 0x10. When fullMap is false,
-        /// mapped-file and image regions are skipped, and both scanners in this document pass
-        /// false.
+        /// mapped-file and image regions are skipped, and LiveGameManager and LiveGameListManager
+        /// pass false.
         /// </summary>
         private static void addVirtualPages(Process process, MemoryMap memMap, bool fullMap)
         {
@@ -407,7 +407,7 @@ namespace DotaPlayerSpy
             ProcessMemoryEditorApi.GetSystemInfo(ref si);
             IntPtr pHandle = process.Handle;
 
-            int loc = (int)si.lpMinimumApplicationAddress;
+            int loc = si.lpMinimumApplicationAddress;
             while (loc != 0 && loc < 0x7FFF0000)
             {
                 ProcessMemoryEditorApi.MEMORY_BASIC_INFORMATION mbi = new ProcessMemoryEditorApi.MEMORY_BASIC_INFORMATION();
@@ -423,7 +423,7 @@ namespace DotaPlayerSpy
                 // The next query starts right after this region; a base of 0x00400000 with size
                 // 0x1000 gives 0x00401000. mbi is zeroed on each pass, so a result left unfilled
                 // makes loc 0, which ends the loop.
-                loc = mbi.BaseAddress + (int)mbi.RegionSize;
+                loc = mbi.BaseAddress + mbi.RegionSize;
             }
         }
 
